@@ -69,7 +69,7 @@ namespace GmExcelIO
         /// DTDs are prohibited so a part cannot pull in external entities; whitespace is kept
         /// because it can be significant inside text runs.
         /// </summary>
-        private static XmlReader OpenXml(ZipReader zip, ZipEntryInfo e)
+        internal static XmlReader OpenXml(ZipReader zip, ZipEntryInfo e)
         {
             var settings = new XmlReaderSettings
             {
@@ -81,7 +81,7 @@ namespace GmExcelIO
             return XmlReader.Create(zip.Open(e), settings);
         }
 
-        private static string FindWorkbookPart(ZipReader zip)
+        internal static string FindWorkbookPart(ZipReader zip)
         {
             ZipEntryInfo rels = GetEntry(zip, "_rels/.rels");
             if (rels != null)
@@ -153,7 +153,7 @@ namespace GmExcelIO
             return list;
         }
 
-        private static Dictionary<string, string> ReadRels(ZipReader zip, string relsPath, string baseDir)
+        internal static Dictionary<string, string> ReadRels(ZipReader zip, string relsPath, string baseDir)
         {
             var map = new Dictionary<string, string>(StringComparer.Ordinal);
             ZipEntryInfo e = GetEntry(zip, relsPath);
@@ -175,6 +175,9 @@ namespace GmExcelIO
                     // exact ordinal match.
                     if (type.EndsWith("/sharedStrings", StringComparison.Ordinal))
                         map["#sst"] = resolved;
+                    // The styles part is kept the same way, for SaveMerge to extend.
+                    if (type.EndsWith("/styles", StringComparison.Ordinal))
+                        map["#styles"] = resolved;
                 }
             }
             return map;
@@ -199,7 +202,7 @@ namespace GmExcelIO
             return string.Join("/", stack.ToArray());
         }
 
-        private static List<string> ReadSharedStrings(ZipReader zip, Dictionary<string, string> rels,
+        internal static List<string> ReadSharedStrings(ZipReader zip, Dictionary<string, string> rels,
                                                       string wbDir)
         {
             var sst = new List<string>();
@@ -268,7 +271,7 @@ namespace GmExcelIO
         /// <summary>
         /// Read a worksheet part cell by cell into a <see cref="SheetModel"/>.
         /// </summary>
-        private static void ReadSheet(ZipReader zip, ZipEntryInfo e, List<string> sst, SheetModel sh)
+        internal static void ReadSheet(ZipReader zip, ZipEntryInfo e, List<string> sst, SheetModel sh)
         {
             using (XmlReader x = OpenXml(zip, e))
             {

@@ -20,8 +20,8 @@ namespace GmExcelIO
         // Namespaces, the reserved-character list and the two regexes.
         internal const string NsMain = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
         internal const string NsRel = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
-        private const string NsPkgRel = "http://schemas.openxmlformats.org/package/2006/relationships";
-        private const string NsCt = "http://schemas.openxmlformats.org/package/2006/content-types";
+        internal const string NsPkgRel = "http://schemas.openxmlformats.org/package/2006/relationships";
+        internal const string NsCt = "http://schemas.openxmlformats.org/package/2006/content-types";
 
         private static readonly char[] InvalidSheetChars = new char[] { '[', ']', ':', '*', '?', '/', '\\' };
 
@@ -317,13 +317,7 @@ namespace GmExcelIO
             {
                 w.WriteStartElement("numFmts", NsMain);
                 w.WriteAttributeString("count", fmtIds.Count.ToString(CultureInfo.InvariantCulture));
-                foreach (var kv in fmtIds)
-                {
-                    w.WriteStartElement("numFmt", NsMain);
-                    w.WriteAttributeString("numFmtId", kv.Value.ToString(CultureInfo.InvariantCulture));
-                    w.WriteAttributeString("formatCode", Clean(kv.Key));
-                    w.WriteEndElement();
-                }
+                foreach (var kv in fmtIds) NumFmt(w, kv.Value, kv.Key);
                 w.WriteEndElement();
             }
 
@@ -387,7 +381,15 @@ namespace GmExcelIO
             Close(w, s);
         }
 
-        private static void Font(XmlWriter w, bool bold, string rgb)
+        internal static void NumFmt(XmlWriter w, int id, string code)
+        {
+            w.WriteStartElement("numFmt", NsMain);
+            w.WriteAttributeString("numFmtId", id.ToString(CultureInfo.InvariantCulture));
+            w.WriteAttributeString("formatCode", Clean(code));
+            w.WriteEndElement();
+        }
+
+        internal static void Font(XmlWriter w, bool bold, string rgb)
         {
             w.WriteStartElement("font", NsMain);
             if (bold) { w.WriteStartElement("b", NsMain); w.WriteEndElement(); }
@@ -398,7 +400,7 @@ namespace GmExcelIO
             w.WriteEndElement();
         }
 
-        private static void PatternFill(XmlWriter w, string pattern, string rgb)
+        internal static void PatternFill(XmlWriter w, string pattern, string rgb)
         {
             w.WriteStartElement("fill", NsMain);
             w.WriteStartElement("patternFill", NsMain);
@@ -414,7 +416,7 @@ namespace GmExcelIO
             w.WriteEndElement();
         }
 
-        private static void Border(XmlWriter w, bool thin)
+        internal static void Border(XmlWriter w, bool thin)
         {
             w.WriteStartElement("border", NsMain);
             foreach (string side in new string[] { "left", "right", "top", "bottom" })
@@ -432,7 +434,7 @@ namespace GmExcelIO
             w.WriteEndElement();
         }
 
-        private static void Xf(XmlWriter w, int numFmtId, int fontId, int fillId, int borderId, bool headerAlign, bool inCellXfs)
+        internal static void Xf(XmlWriter w, int numFmtId, int fontId, int fillId, int borderId, bool headerAlign, bool inCellXfs)
         {
             w.WriteStartElement("xf", NsMain);
             w.WriteAttributeString("numFmtId", numFmtId.ToString(CultureInfo.InvariantCulture));
@@ -647,7 +649,7 @@ namespace GmExcelIO
             Finish(w);
         }
 
-        private static void Finish(XmlWriter w) { w.WriteEndDocument(); w.Flush(); w.Close(); }
+        internal static void Finish(XmlWriter w) { w.WriteEndDocument(); w.Flush(); w.Close(); }
 
         private static void PageMargins(XmlWriter w)
         {
