@@ -688,8 +688,9 @@ namespace GmExcelIO
             else if (v is string)
             {
                 string s = Clean((string)v);
-                // Cutting the text to 32767 characters can split a surrogate pair at the boundary.
-                if (s.Length > 32767) s = s.Substring(0, 32767); // Excel's per-cell ceiling
+                // The text is cut to 32767 characters, Excel's per-cell ceiling, or to one less
+                // where the cut would split a surrogate pair, which the UTF-8 writer refuses.
+                if (s.Length > 32767) s = s.Substring(0, char.IsHighSurrogate(s[32766]) ? 32766 : 32767);
                 w.WriteAttributeString("t", "inlineStr");
                 w.WriteStartElement("is", NsMain);
                 w.WriteStartElement("t", NsMain);
