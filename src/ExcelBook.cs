@@ -442,7 +442,7 @@ namespace GmExcelIO
         {
             SheetModel sh = Sheet(sheet);
             int width, lastRow;
-            Extent(sh, skipRows, numCols, out width, out lastRow);
+            Extent(sh, ref skipRows, numCols, out width, out lastRow);
 
             int nRows = lastRow - skipRows;
             // Returns null (Empty in VB) rather than a zero-length array.
@@ -467,13 +467,14 @@ namespace GmExcelIO
         {
             SheetModel sh = Sheet(sheet);
             int width, lastRow;
-            Extent(sh, skipRows, numCols, out width, out lastRow);
+            Extent(sh, ref skipRows, numCols, out width, out lastRow);
             return Math.Max(0, lastRow - skipRows);
         }
 
-        private static void Extent(SheetModel sh, int skipRows, int numCols,
+        private static void Extent(SheetModel sh, ref int skipRows, int numCols,
                                    out int width, out int lastRow)
         {
+            // The clamp reaches the caller through ref, which counts rows from the same start.
             if (skipRows < 0) skipRows = 0;
             width = numCols > 0 ? numCols : 0;
             // When numCols is not positive, the width is the widest column used below skipRows.
