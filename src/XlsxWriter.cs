@@ -20,8 +20,8 @@ namespace GmExcelIO
         // Namespaces, the reserved-character list and the two regexes.
         internal const string NsMain = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
         internal const string NsRel = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
-        internal const string NsPkgRel = "http://schemas.openxmlformats.org/package/2006/relationships";
-        internal const string NsCt = "http://schemas.openxmlformats.org/package/2006/content-types";
+        private const string NsPkgRel = "http://schemas.openxmlformats.org/package/2006/relationships";
+        private const string NsCt = "http://schemas.openxmlformats.org/package/2006/content-types";
 
         private static readonly char[] InvalidSheetChars = new char[] { '[', ']', ':', '*', '?', '/', '\\' };
 
