@@ -232,6 +232,24 @@ namespace GmExcelIO.Tests
         }
 
         [Fact]
+        public void SaveMergeKeepsTheMetaOfSheetsThatTheModelLeavesOut()
+        {
+            string path = Path.Combine(Files.NewFolder(), "two.xlsx");
+            IExcelBook book = new ExcelBook();
+            book.AddHeaderLine(book.AddSheet("Summary: all", 1), "Total");
+            book.AddHeaderLine(book.AddSheet("Detail", 1), "Item");
+            book.Save(path);
+            book.NewBook();
+            book.SetData(book.AddSheet("Detail", 1), new object[,] { { "refreshed" } });
+            book.SaveMerge(path);
+
+            IExcelBook back = new ExcelBook();
+            back.Open(path);
+            Assert.Equal(new[] { "Summary: all", "Detail" }, Enumerable.Range(1, back.SheetCount).Select(back.SheetName));
+            Assert.Equal(new[] { 1, 0 }, Enumerable.Range(1, back.SheetCount).Select(back.HeaderRows));
+        }
+
+        [Fact]
         public void SaveMergeWritesMissingFilesAndMetaAndRefusesFilesThatAreNotZip()
         {
             string dir = Files.NewFolder();
