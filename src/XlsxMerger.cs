@@ -175,9 +175,9 @@ namespace GmExcelIO
             Dictionary<string, string> rels, Dictionary<string, Action<Stream>> rewrite, List<string> added,
             string name, int sheetId, string state, XmlNode before)
         {
+            string part;
             int n = 1;
-            while (zip.GetEntry(wbDir + "worksheets/sheet" + n + ".xml") != null || rewrite.ContainsKey(wbDir + "worksheets/sheet" + n + ".xml")) n++;
-            string part = wbDir + "worksheets/sheet" + n + ".xml";
+            while (zip.GetEntry(part = wbDir + "worksheets/sheet" + n + ".xml") != null || rewrite.ContainsKey(part)) n++;
             int k = 1;
             while (rels.ContainsKey("rId" + k)) k++;
             string rid = "rId" + k;
