@@ -31,8 +31,8 @@ namespace GmExcelIO
             using (var zip = new ZipReader(fs))
             {
                 string wbPath = XlsxReader.FindWorkbookPart(zip);
-                string wbDir = wbPath.Contains("/") ? wbPath.Substring(0, wbPath.LastIndexOf('/') + 1) : "";
-                string relsPath = wbDir + "_rels/" + wbPath.Substring(wbDir.Length) + ".rels";
+                string wbDir;
+                string relsPath = XlsxReader.RelsPath(wbPath, out wbDir);
                 Dictionary<string, string> rels = XlsxReader.ReadRels(zip, relsPath, wbDir);
                 string stylesPath;
                 if (!rels.TryGetValue("#styles", out stylesPath))

@@ -27,13 +27,8 @@ namespace GmExcelIO
             using (ZipReader zip = new ZipReader(fs))
             {
                 string wbPath = FindWorkbookPart(zip);
-                // The directory keeps its trailing slash, so "xl/workbook.xml" gives "xl/" and a
-                // root-level workbook gives "".
-                string wbDir = wbPath.Contains("/")
-                             ? wbPath.Substring(0, wbPath.LastIndexOf('/') + 1) : "";
-                // Relationships for a part live beside it in "_rels", e.g. "xl/workbook.xml" uses
-                // "xl/_rels/workbook.xml.rels".
-                string relsPath = wbDir + "_rels/" + wbPath.Substring(wbDir.Length) + ".rels";
+                string wbDir;
+                string relsPath = RelsPath(wbPath, out wbDir);
 
                 List<SheetRef> sheets = ReadWorkbook(zip, wbPath);
                 Dictionary<string, string> rels = ReadRels(zip, relsPath, wbDir);
@@ -59,6 +54,18 @@ namespace GmExcelIO
         }
 
         // ------------------------------------------------------------------ zip/xml helpers
+
+        /// <summary>The relationships part of a part, and the part's directory.</summary>
+        internal static string RelsPath(string part, out string dir)
+        {
+            // The directory keeps its trailing slash, so "xl/workbook.xml" gives "xl/" and a
+            // root-level workbook gives "".
+            dir = part.Contains("/")
+                ? part.Substring(0, part.LastIndexOf('/') + 1) : "";
+            // Relationships for a part live beside it in "_rels", e.g. "xl/workbook.xml" uses
+            // "xl/_rels/workbook.xml.rels".
+            return dir + "_rels/" + part.Substring(dir.Length) + ".rels";
+        }
 
         private static ZipEntryInfo GetEntry(ZipReader zip, string name)
         {
