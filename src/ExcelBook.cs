@@ -102,8 +102,9 @@ namespace GmExcelIO
                     "SetData expects a 2-D array (Variant array from VB6).");
 
             // Data starts on the first row after the headers, whatever the array's lower bounds
-            // are. A VB6 (1..3, 1..2) array with 2 header rows fills rows 3..5, columns 1..2.
-            int r0 = sh.HeaderRows + 1;
+            // are. A VB6 (1..3, 1..2) array with 2 header rows fills rows 3..5, columns 1..2. An
+            // unknown count (-1, a sheet opened without metadata) means no header rows, as in Save.
+            int r0 = Math.Max(0, sh.HeaderRows) + 1;
             if (a.Rank == 2)
             {
                 int rl = a.GetLowerBound(0), ru = a.GetUpperBound(0);
@@ -161,7 +162,7 @@ namespace GmExcelIO
             int lo = a.GetLowerBound(0);
             for (int i = lo; i <= a.GetUpperBound(0); i++)
                 if (IsTrue(a.GetValue(i)))
-                    sh.CommentRows.Add(sh.HeaderRows + 1 + (i - lo));
+                    sh.CommentRows.Add(Math.Max(0, sh.HeaderRows) + 1 + (i - lo));
         }
 
         private static bool IsTrue(object v)

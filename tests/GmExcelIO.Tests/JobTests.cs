@@ -165,6 +165,15 @@ namespace GmExcelIO.Tests
             Assert.Equal(new object[] { "alpha", 1.25, 3.0, true }, Files.Row(data, 2));
             Assert.Equal("alpha-x", Files.Row(data, 5)[1]);
             Assert.Equal(new object[] { "second sheet" }, Files.Row(other.GetData(2, 0, 1), 1));
+
+            // With no header count known, new data and comment rows start on row 1.
+            other.SetData(1, new object[,] { { "x" } });
+            other.SetCommentRows(1, new object[] { true });
+            Assert.Equal(new object[] { "x" }, Files.Row(other.GetData(1, 0, 1), 1));
+            string edited = Path.Combine(Files.NewFolder(), "edited.xlsx");
+            other.Save(edited);
+            XElement a1 = Files.Cell(Files.Part(edited, "xl/worksheets/sheet1.xml"), "A1");
+            Assert.Equal(2, (int)Files.Xf(Files.Part(edited, "xl/styles.xml"), a1).Attribute("fontId"));
         }
 
         [Theory]
