@@ -112,13 +112,14 @@ namespace GmExcelIO
             try
             {
                 // File.Move does not overwrite an existing target, so the old file must be deleted
-                // first. If the delete or the move fails, the temporary file is removed and the
-                // error surfaces as an IOException.
+                // first. If the delete or the move fails, the error surfaces as an IOException; the
+                // temporary file is removed only while the old file still stands, so that a failed
+                // move after the delete keeps the new workbook in it.
                 if (File.Exists(path)) File.Delete(path);
                 File.Move(tmp, path);
             }
-            catch (IOException e) { SafeDelete(tmp); throw new IOException("Cannot write \"" + path + "\". Close it in Excel (or any other program) and try again. (" + e.Message + ")", e); }
-            catch (UnauthorizedAccessException e) { SafeDelete(tmp); throw new IOException("Cannot write \"" + path + "\": access denied (read-only file or folder?).", e); }
+            catch (IOException e) { if (File.Exists(path)) SafeDelete(tmp); throw new IOException("Cannot write \"" + path + "\". Close it in Excel (or any other program) and try again. (" + e.Message + ")", e); }
+            catch (UnauthorizedAccessException e) { if (File.Exists(path)) SafeDelete(tmp); throw new IOException("Cannot write \"" + path + "\": access denied (read-only file or folder?).", e); }
         }
 
         /// <summary>Excel sheet-name rules: no [ ] : * ? / \, 1..31 chars, not just an apostrophe.</summary>
