@@ -133,8 +133,8 @@ namespace GmExcelIO
             string s = sb.ToString().Trim().Trim('\'');
             if (s.Length == 0) s = "Sheet";
             // Truncation happens after trimming, so the 31 characters counted are the ones that
-            // will be kept.
-            if (s.Length > 31) s = s.Substring(0, 31);
+            // will be kept; a cut that ends on an apostrophe is trimmed again.
+            if (s.Length > 31) s = s.Substring(0, 31).TrimEnd('\'');
             return s;
         }
 
