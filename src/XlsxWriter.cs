@@ -561,10 +561,11 @@ namespace GmExcelIO
                 w.WriteAttributeString("r", r.ToString(CultureInfo.InvariantCulture));
                 for (int c = 1; c <= lastCol; c++)
                 {
-                    string text = (line != null && c <= line.Count) ? line[c - 1] : null;
+                    // A sheet read by Open has no header lines; its header text is in its cells.
+                    object text = line != null ? (c <= line.Count ? line[c - 1] : null) : sh.GetCell(r, c);
                     // Every header cell gets the header style, including empty ones, so the gray
                     // band and borders span the full width.
-                    WriteCell(w, r, c, string.IsNullOrEmpty(text) ? null : text, map.Header);
+                    WriteCell(w, r, c, "".Equals(text) ? null : text, map.Header);
                 }
                 w.WriteEndElement();
             }
@@ -578,7 +579,7 @@ namespace GmExcelIO
                 // low 20 bits. For example, row 3, column 2 is (3<<20)|2.
                 int r = (int)(e.Key >> 20), c = (int)(e.Key & 0xFFFFF);
                 // Cells inside the header band are dropped, because those rows were already
-                // rebuilt from HeaderLines.
+                // written above.
                 if (r <= hdr) continue;
                 SortedDictionary<int, object> m;
                 if (!byRow.TryGetValue(r, out m)) { m = new SortedDictionary<int, object>(); byRow[r] = m; }

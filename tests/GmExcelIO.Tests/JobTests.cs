@@ -129,6 +129,13 @@ namespace GmExcelIO.Tests
             Assert.Equal("Bridge", back.GetMeta("project"));
             Assert.Equal("3", back.GetMeta("Rev"));
             Assert.Equal("", back.GetMeta("missing"));
+
+            // Saving an opened book keeps the header text that Open read into the cells.
+            back.SetData(1, new object[,] { { 3.0, 4.0 } });
+            back.Save(path);
+            back.Open(path);
+            Assert.Equal(new object[] { "A", "B" }, Files.Row(back.GetData(1, 0, 2), 1));
+            Assert.Equal(new object[] { 3.0, 4.0 }, Files.Row(back.GetData(1, 0, 2), 2));
         }
 
         [Fact]
