@@ -310,7 +310,7 @@ namespace GmExcelIO
             {
                 // The metadata sheet is kept out of the visible sheet list. If several sheets
                 // match, the last one is used.
-                if (String.Equals(sh.ExcelName, "_GM_META",
+                if (String.Equals(sh.ExcelName, WorkbookModel.MetaSheetName,
                                   StringComparison.OrdinalIgnoreCase))
                     meta = sh;
                 else
@@ -345,7 +345,7 @@ namespace GmExcelIO
         private static void ApplyMeta(WorkbookModel wb, SheetModel meta)
         {
             // Row 1 is the marker; rows 2+ are META/SHEET records.
-            if (!String.Equals(Str(meta.GetCell(1, 1)), "GmExcelIO",
+            if (!String.Equals(Str(meta.GetCell(1, 1)), WorkbookModel.MetaSignature,
                                StringComparison.Ordinal))
                 return;
             // Records are read only after row 1 holds the exact marker. Rows of unknown type are

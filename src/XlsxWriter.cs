@@ -147,7 +147,7 @@ namespace GmExcelIO
             var used = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             // The comparison ignores case, as Excel does for sheet names, so a data sheet called
             // "_gm_meta" also collides and gets a suffix.
-            used.Add("_GM_META");   // the metadata sheet is _GM_META; no data sheet may collide with it
+            used.Add(WorkbookModel.MetaSheetName);   // the metadata sheet is _GM_META; no data sheet may collide with it
             foreach (var sh in wb.Sheets)
             {
                 string baseName = SanitizeSheetName(sh.AppName);
@@ -273,7 +273,7 @@ namespace GmExcelIO
             // The metadata sheet is veryHidden, so it can only be shown again programmatically and
             // never through the Excel user interface. Its sheetId and rId come right after the
             // data sheets.
-            SheetEntry(w, "_GM_META", i + 1, "veryHidden");
+            SheetEntry(w, WorkbookModel.MetaSheetName, i + 1, "veryHidden");
             w.WriteEndElement();
             w.WriteEndElement();
             Close(w, s);
@@ -624,7 +624,7 @@ namespace GmExcelIO
         internal static List<object[]> MetaLines(WorkbookModel wb, List<object[]> extraSheetRows)
         {
             var lines = new List<object[]>();
-            lines.Add(new object[] { "GmExcelIO", "1" });
+            lines.Add(new object[] { WorkbookModel.MetaSignature, WorkbookModel.MetaFormatVersion });
             foreach (var k in wb.MetaOrder) lines.Add(new object[] { "META", k, wb.Meta[k] });
             if (extraSheetRows != null) lines.AddRange(extraSheetRows);
             foreach (var sh in wb.Sheets) lines.Add(new object[] { "SHEET", sh.ExcelName, sh.AppName, (double)sh.HeaderRows, (double)sh.NumCols });
