@@ -5,7 +5,6 @@ using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml;
-using GmExcelIO;
 
 namespace GmExcelIO
 {
@@ -466,7 +465,6 @@ namespace GmExcelIO
 
         internal static void WriteSheetXml(Stream s, SheetModel sh, StyleMap map, bool selected)
         {
-            var fmt = map.FmtXf;
             int hdr = Math.Max(0, sh.HeaderRows);
             // The column count covers the widest of the data, the declared columns, the header
             // text and the merges. This lets the header band and the dimension reach every column
@@ -538,7 +536,7 @@ namespace GmExcelIO
                     string f;
                     // The format was collected by DistinctFormats from the same ColFormats map, so
                     // this lookup always finds an entry.
-                    if (sh.ColFormats.TryGetValue(c, out f)) w.WriteAttributeString("style", fmt[f].ToString(CultureInfo.InvariantCulture));
+                    if (sh.ColFormats.TryGetValue(c, out f)) w.WriteAttributeString("style", map.FmtXf[f].ToString(CultureInfo.InvariantCulture));
                     if (sh.HiddenCols.Contains(c)) w.WriteAttributeString("hidden", "1");
                     w.WriteAttributeString("customWidth", "1");
                     w.WriteEndElement();
@@ -642,7 +640,7 @@ namespace GmExcelIO
                 w.WriteStartElement("row", NsMain);
                 w.WriteAttributeString("r", r.ToString(CultureInfo.InvariantCulture));
                 for (int c = 0; c < lines[i].Length; c++)
-                    WriteCell(w, r, c + 1, ValueNormalizer.Normalize(lines[i][c]), c == 0 ? map.MetaBold : 0);
+                    WriteCell(w, r, c + 1, ValueNormalizer.Normalize(lines[i][c]), c == 0 ? map.MetaBold : XfDefault);
                 w.WriteEndElement();
             }
             w.WriteEndElement();
@@ -670,10 +668,10 @@ namespace GmExcelIO
         private static void WriteCell(XmlWriter w, int r, int c, object v, int xf)
         {
             // A styled null is still written, so header and highlight fills show on empty cells.
-            if (v == null && xf == 0) return;
+            if (v == null && xf == XfDefault) return;
             w.WriteStartElement("c", NsMain);
             w.WriteAttributeString("r", CellRef(r, c));
-            if (xf != 0) w.WriteAttributeString("s", xf.ToString(CultureInfo.InvariantCulture));
+            if (xf != XfDefault) w.WriteAttributeString("s", xf.ToString(CultureInfo.InvariantCulture));
             if (v is double)
             {
                 w.WriteStartElement("v", NsMain);
@@ -802,8 +800,8 @@ namespace GmExcelIO
                 char verb = char.ToUpperInvariant(fm.Groups[1].Value[0]);
                 // Group 3 is the part after the dot, so F10.3 gives 3 decimals and I6 gives none.
                 // Decimals are capped at 15.
-                int width = fm.Groups[3].Success ? int.Parse(fm.Groups[3].Value, CultureInfo.InvariantCulture) : 0;
-                int dec = width < 15 ? width : 15;
+                int places = fm.Groups[3].Success ? int.Parse(fm.Groups[3].Value, CultureInfo.InvariantCulture) : 0;
+                int dec = places < 15 ? places : 15;
                 string frac = dec > 0 ? "." + new string('0', dec) : "";
                 switch (verb)
                 {
