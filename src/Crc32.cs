@@ -10,12 +10,11 @@ namespace GmExcelIO
             uint[] t = new uint[256];
             for (uint n = 0; n < 256; n++)
             {
-                uint c = n, v;
+                uint c = n;
                 for (int k = 0; k < 8; k++)
                 {
                     // 0xEDB88320 is the reflected CRC-32 polynomial.
-                    v = (c & 1u) != 0 ? 0xEDB88320u ^ (c >> 1) : (c >> 1);
-                    c = v;
+                    c = (c & 1u) != 0 ? 0xEDB88320u ^ (c >> 1) : (c >> 1);
                 }
                 t[n] = c;
             }
