@@ -10,11 +10,11 @@ namespace GmExcelIO
     {
         public int Header;
         public int MetaBold;
-        public int CommentPlain;  // comment-row X-F, no column format
+        public int CommentPlain;  // comment-row XF, no column format
         public Dictionary<string, int> FmtXf = new Dictionary<string, int>(StringComparer.Ordinal);
         public Dictionary<string, int> FmtXfComment = new Dictionary<string, int>(StringComparer.Ordinal);
 
-        /// <summary>X-F for one data cell: optional column format, in its comment variant on comment rows.</summary>
+        /// <summary>XF for one data cell: optional column format, in its comment variant on comment rows.</summary>
         public int DataXf(SheetModel sh, int row, int col)
         {
             // On comment rows the comment variant of the style is used, with or without a column
