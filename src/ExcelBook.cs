@@ -384,8 +384,8 @@ namespace GmExcelIO
             if (v == null) return "";
             if (v is double)
                 return ((double)v).ToString(
-                    "R", System.Globalization.CultureInfo.InvariantCulture);
-            return Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture);
+                    "R", CultureInfo.InvariantCulture);
+            return Convert.ToString(v, CultureInfo.InvariantCulture);
         }
 
         private static int Int(object v, int dflt)
@@ -394,8 +394,8 @@ namespace GmExcelIO
             if (v is double) return (int)Math.Round((double)v);
             int r;
             return Int32.TryParse(Str(v),
-                System.Globalization.NumberStyles.Integer,
-                System.Globalization.CultureInfo.InvariantCulture, out r)
+                NumberStyles.Integer,
+                CultureInfo.InvariantCulture, out r)
                 ? r : dflt;
         }
 
