@@ -346,13 +346,13 @@ namespace GmExcelIO
       {
         throw new InvalidDataException("Unsupported .xls version (only Excel 5.0 / 95 / 97-2003 are supported).");
       }
-      int verIn = BitConverter.ToUInt16(s, 4);
+      int biffVersion = BitConverter.ToUInt16(s, 4);
       // The version field of the first BOF tells the layout apart: 0x0600 for BIFF8, 0x0500 for
       // BIFF5.
-      bool biff8 = verIn == 0x0600;
-      if (!biff8 && verIn != 0x0500)
+      bool biff8 = biffVersion == 0x0600;
+      if (!biff8 && biffVersion != 0x0500)
       {
-        throw new InvalidDataException("Unsupported BIFF version 0x" + verIn.ToString("X4") + ".");
+        throw new InvalidDataException("Unsupported BIFF version 0x" + biffVersion.ToString("X4") + ".");
       }
 
       // Code page 1252 applies until a CODEPAGE record says otherwise.
@@ -756,7 +756,7 @@ namespace GmExcelIO
         get { return _b < _blocks.Count ? _blocks[_b] : null; }
       }
 
-      private void Normalize()
+      private void SkipExhaustedBlocks()
       {
         // Moves past exhausted or empty blocks so the next read comes from a block with data.
         while (_b < _blocks.Count && _p >= _blocks[_b].Length)
@@ -769,10 +769,9 @@ namespace GmExcelIO
       /// <summary>
       /// Looks ahead across block boundaries without moving the read position.
       /// </summary>
-      public bool Has(int n)
+      public bool Has(int need)
       {
         int b = _b, p = _p;
-        int need = n;
         while (b < _blocks.Count)
         {
           int avail = _blocks[b].Length - p;
@@ -789,7 +788,7 @@ namespace GmExcelIO
 
       public byte ReadByte()
       {
-        Normalize();
+        SkipExhaustedBlocks();
         if (Cur == null)
         {
           throw new EndOfStreamException();
@@ -811,7 +810,7 @@ namespace GmExcelIO
       {
         while (n > 0)
         {
-          Normalize();
+          SkipExhaustedBlocks();
           if (Cur == null)
           {
             return;
