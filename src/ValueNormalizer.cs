@@ -14,7 +14,7 @@ namespace GmExcelIO
     /// Converts the value of a COM cell or a library-read cell to the neutral representation.
     /// </summary>
     /// <param name="v">Value read from the cell you want to normalize</param>
-    /// <returns>Figure in a neutral, CLI/.NET friendly representation</returns>
+    /// <returns>The value in a neutral, CLI/.NET friendly representation</returns>
     public static object Normalize(object v)
     {
       if (v == null || v is DBNull)
