@@ -11,7 +11,7 @@ namespace GmExcelIO
     /// sheets, shared strings, defined names, views, drawings and document properties are copied
     /// as they are. Only the workbook, its relationships, the content types, the styles, the
     /// model's own sheet parts and _GM_META are rewritten. Like Save, it writes
-    /// <c>path + ".tmp"</c> and then replaces <c>path</c>, so a failure leaves the file as it was.
+    /// <c>path + ".tmp"</c> and then replaces <c>path</c>, so a failure while writing leaves the file as it was.
     /// </summary>
     internal static class XlsxMerger
     {
